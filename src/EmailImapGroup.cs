@@ -57,7 +57,7 @@ namespace XmlMapperDirectoryEmail.EmailImap
                         if (IsZipFile(part.FileName))
                         {
                             // Attach zipped files
-                            using (var stream = part.ContentObject.Open())
+                            using (var stream = part.Content.Open())
                             {
                                 ExtractZipFiles(stream);
                             }
@@ -65,7 +65,7 @@ namespace XmlMapperDirectoryEmail.EmailImap
                         else
                         {
                             // Attach normal files
-                            using (var stream = part.ContentObject.Open())
+                            using (var stream = part.Content.Open())
                             {
                                 var xmlMap = new TextXmlMap(stream, part.FileName, fileName);
                                 FilesToEnumerateMutable.Add(xmlMap);

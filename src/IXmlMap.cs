@@ -1,0 +1,13 @@
+using System.Xml.Linq;
+
+namespace XmlMapper.Dto
+{
+    public interface IXmlMap
+    {
+        string Name { get; }
+
+        string Path { get; }
+
+        XDocument Document { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace XmlMapperDirectory.Dto
+{
+    public class Password
+    {
+        public string Value { get; set; }
+    }
+}
