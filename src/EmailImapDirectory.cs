@@ -44,41 +44,50 @@ namespace XmlMapperDirectoryEmail.EmailImap
             _configuration = configuration;
 
             _client = new ImapClient();
-            _client.Connect(configuration.Host, configuration.Port, configuration.Ssl);
-            _client.Authenticate(configuration.Username, configuration.Password.Value);
-
-            // A missing archive folder leaves OldImapDirectory null rather than failing;
-            // CreateOldDirectory can create it later.
-            if (IsValidOldDirectory)
+            try
             {
-                try
+                _client.Connect(configuration.Host, configuration.Port, configuration.Ssl);
+                _client.Authenticate(configuration.Username, configuration.Password.Value);
+
+                // A missing archive folder leaves OldImapDirectory null rather than failing;
+                // CreateOldDirectory can create it later.
+                if (IsValidOldDirectory)
                 {
-                    OldImapDirectory = _client.GetFolder(OldDirectory);
+                    try
+                    {
+                        OldImapDirectory = _client.GetFolder(OldDirectory);
+                    }
+                    catch (FolderNotFoundException)
+                    {}
                 }
-                catch (FolderNotFoundException)
-                {}
+
+                var inbox = _client.Inbox;
+                // Opened read-write because each group later moves or flags its message through this
+                // same inbox.
+                inbox.Open(FolderAccess.ReadWrite);
+                // Fetching from index 0 to -1 covers every message currently in the inbox.
+                foreach (var summaryItem in inbox.Fetch(0, -1,
+                    MessageSummaryItems.UniqueId |
+                    MessageSummaryItems.Flags |
+                    MessageSummaryItems.Size))
+                {
+                    // With an archive folder configured every message is taken, since processed ones
+                    // leave the inbox; otherwise only messages not yet marked Seen are taken.
+                    if (IsValidOldDirectory || !(summaryItem.Flags.HasValue ? summaryItem.Flags.Value.HasFlag(MessageFlags.Seen) : false))
+                    {
+                        var uniqueId = summaryItem.UniqueId;
+                        var msg = inbox.GetMessage(uniqueId);
+
+                        var mailKitDir = new EmailImapGroup(msg, this, uniqueId, inbox);
+                        _list.Add(mailKitDir);
+                    }
+                }
             }
-
-            var inbox = _client.Inbox;
-            // Opened read-write because each group later moves or flags its message through this
-            // same inbox.
-            inbox.Open(FolderAccess.ReadWrite);
-            // Fetching from index 0 to -1 covers every message currently in the inbox.
-            foreach (var summaryItem in inbox.Fetch(0, -1,
-                MessageSummaryItems.UniqueId |
-                MessageSummaryItems.Flags |
-                MessageSummaryItems.Size))
+            catch
             {
-                // With an archive folder configured every message is taken, since processed ones
-                // leave the inbox; otherwise only messages not yet marked Seen are taken.
-                if (IsValidOldDirectory || !(summaryItem.Flags.HasValue ? summaryItem.Flags.Value.HasFlag(MessageFlags.Seen) : false))
-                {
-                    var uniqueId = summaryItem.UniqueId;
-                    var msg = inbox.GetMessage(uniqueId);
-
-                    var mailKitDir = new EmailImapGroup(msg, this, uniqueId, inbox);
-                    _list.Add(mailKitDir);
-                }
+                // The caller gets no directory to dispose, so the connection is released here.
+                _client.Dispose();
+                throw;
             }
         }
 

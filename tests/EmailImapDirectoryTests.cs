@@ -1,10 +1,12 @@
 using MailKit;
 using MailKit.Net.Imap;
+using MailKit.Security;
 using MimeKit;
 using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Text;
 using Xunit;
 using XmlMapperDirectory.Dto;
@@ -98,18 +100,29 @@ namespace XmlMapperDirectoryEmail.Tests
             }
             // Disposing closes the connection, so the folder can no longer be used.
             Assert.ThrowsAny<InvalidOperationException>(() => again.OldImapDirectory.Open(FolderAccess.ReadOnly));
+
+            // A failed login leaves no directory to dispose, so it must close its own connection.
+            var connections = OpenConnections();
+            Assert.Throws<AuthenticationException>(() => Open(" ", "wrong"));
+            Assert.Equal(connections, OpenConnections());
         }
 
-        private EmailImapDirectory Open(string oldFolder)
+        private EmailImapDirectory Open(string oldFolder, string password = "secret")
         {
             return new EmailImapDirectory(new EmailConfiguration
             {
                 Host = "127.0.0.1",
                 Port = 10143,
                 Username = _user,
-                Password = new Password { Value = "secret" },
+                Password = new Password { Value = password },
                 OldFolder = oldFolder
             });
+        }
+
+        private static int OpenConnections()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.RemoteEndPoint.Port == 10143 && c.State == TcpState.Established);
         }
 
         private void Append(BodyBuilder body, MessageFlags flags)
