@@ -78,8 +78,8 @@ namespace XmlMapperDirectoryEmail.EmailImap
                         var uniqueId = summaryItem.UniqueId;
                         var msg = inbox.GetMessage(uniqueId);
 
-                        var mailKitDir = new EmailImapGroup(msg, this, uniqueId, inbox);
-                        _list.Add(mailKitDir);
+                        var group = new EmailImapGroup(msg, this, uniqueId, inbox);
+                        _list.Add(group);
                     }
                 }
             }

@@ -33,7 +33,7 @@ namespace XmlMapperDirectoryEmail.EmailImap
         /// Recurses into forwarded messages so their attachments join this group, with the parent
         /// attachment's name as a path prefix.
         /// </summary>
-        private void ExtractAttachments(MimeMessage message, string pathSuffix)
+        private void ExtractAttachments(MimeMessage message, string pathPrefix)
         {
             foreach (var mimeEntity in message.Attachments)
             {
@@ -42,13 +42,13 @@ namespace XmlMapperDirectoryEmail.EmailImap
                     var msg = (MessagePart)mimeEntity;
                     // A forwarded message may have no file name; the null is dropped so the prefix
                     // stays unchanged.
-                    var fileName = CombinePathNullSafe(pathSuffix, mimeEntity.ContentDisposition?.FileName);
-                    ExtractAttachments(msg.Message, fileName);
+                    var path = CombinePathNullSafe(pathPrefix, mimeEntity.ContentDisposition?.FileName);
+                    ExtractAttachments(msg.Message, path);
                 }
                 else if (mimeEntity is MimePart)
                 {
                     var part = (MimePart)mimeEntity;
-                    var fileName = CombinePathNullSafe(pathSuffix, part.FileName);
+                    var path = CombinePathNullSafe(pathPrefix, part.FileName);
                     try
                     {
                         // The zip check uses the bare file name, while the combined name records
@@ -67,7 +67,7 @@ namespace XmlMapperDirectoryEmail.EmailImap
                             // Attach normal files
                             using (var stream = part.Content.Open())
                             {
-                                var xmlMap = new TextXmlMap(stream, part.FileName, fileName);
+                                var xmlMap = new TextXmlMap(stream, part.FileName, path);
                                 FilesToEnumerateMutable.Add(xmlMap);
                             }
                         }
@@ -75,7 +75,7 @@ namespace XmlMapperDirectoryEmail.EmailImap
                     catch (Exception e)
                     {
                         IXmlMap xmlMap = null;
-                        ErrorsMutable.Add(Tuple.Create(fileName, e, xmlMap));
+                        ErrorsMutable.Add(Tuple.Create(path, e, xmlMap));
                     }
                 }
             }
