@@ -112,7 +112,7 @@ namespace XmlMapperDirectoryEmail.EmailImap
 
         public IEnumerator<IGroup> GetEnumerator()
         {
-            return ((IEnumerable<IGroup>)_list).GetEnumerator();
+            return _list.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()

@@ -37,17 +37,15 @@ namespace XmlMapperDirectoryEmail.EmailImap
         {
             foreach (var mimeEntity in message.Attachments)
             {
-                if (mimeEntity is MessagePart)
+                if (mimeEntity is MessagePart messagePart)
                 {
-                    var msg = (MessagePart)mimeEntity;
                     // A forwarded message may have no file name; the null is dropped so the prefix
                     // stays unchanged.
                     var path = CombinePathNullSafe(pathPrefix, mimeEntity.ContentDisposition?.FileName);
-                    ExtractAttachments(msg.Message, path);
+                    ExtractAttachments(messagePart.Message, path);
                 }
-                else if (mimeEntity is MimePart)
+                else if (mimeEntity is MimePart part)
                 {
-                    var part = (MimePart)mimeEntity;
                     var path = CombinePathNullSafe(pathPrefix, part.FileName);
                     try
                     {
@@ -67,8 +65,7 @@ namespace XmlMapperDirectoryEmail.EmailImap
                             // Attach normal files
                             using (var stream = part.Content.Open())
                             {
-                                var xmlMap = new TextXmlMap(stream, part.FileName, path);
-                                FilesToEnumerateMutable.Add(xmlMap);
+                                FilesToEnumerateMutable.Add(new TextXmlMap(stream, part.FileName, path));
                             }
                         }
                     }
